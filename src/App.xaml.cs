@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TavoliAsztalPro;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,7 @@
+namespace TavoliAsztalPro.Models;
+
+/// <summary>A settings.json tartalma (ProfileService).</summary>
+public class AppSettings
+{
+    public List<ConnectionProfile> Profiles { get; set; } = new();
+}
