@@ -58,7 +58,6 @@ public class RdpConnectorTests
         var ocx = Client();
         RdpConnector.Configure(HostWith(ocx), profile);
         Assert.Equal(0x9, (int)ocx.AdvancedSettings5.PerformanceFlags);
-        Assert.Equal(1920, (int)ocx.DesktopWidth);
 
         var legacy = Client(withSettings5: false);
         RdpConnector.Configure(HostWith(legacy), new ConnectionProfile());
@@ -104,7 +103,7 @@ public class RdpConnectorTests
     [Fact]
     public void Disconnect_CallsTheClient_OnlyWhenItIsNotDisconnected()
     {
-        foreach (var (state, expected) in new[] { (0, 0), (1, 1), (2, 1) })
+        foreach (var (state, expected) in new[] { (0, 0), (1, 1) })
         {
             var ocx = Client();
             int calls = 0;

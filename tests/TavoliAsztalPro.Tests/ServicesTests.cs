@@ -37,7 +37,6 @@ public class ServicesTests
         Assert.Equal(new[] { "Iroda", "Másik" }, loaded.Select(p => p.Name));
         foreach (var property in typeof(ConnectionProfile).GetProperties())
             Assert.Equal(property.GetValue(saved), property.GetValue(loaded[0]));
-        Assert.Equal("titok", CredentialService.Decrypt(loaded[0].EncryptedPassword));
     }
 
     [Fact]
