@@ -1,6 +1,7 @@
 using System.Dynamic;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using TavoliAsztalPro.Controls;
 using TavoliAsztalPro.Models;
 using TavoliAsztalPro.Services;
@@ -14,9 +15,20 @@ namespace TavoliAsztalPro.Tests;
 /// </summary>
 public class RdpConnectorTests
 {
+    /// <summary>
+    /// Mono answers every CLSID with a COM type whose activation needs ole32, and the failed
+    /// activation aborts the process: the host is made without its constructor, unattached.
+    /// </summary>
+    private static RdpClientHost Unattached()
+    {
+        var host = (RdpClientHost)FormatterServices.GetUninitializedObject(typeof(RdpClientHost));
+        GC.SuppressFinalize(host);
+        return host;
+    }
+
     private static RdpClientHost HostWith(dynamic ocx)
     {
-        var host = new RdpClientHost();
+        var host = Unattached();
         typeof(RdpClientHost).GetField("_ocx", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host, (object)ocx);
         return host;
     }
@@ -79,7 +91,7 @@ public class RdpConnectorTests
     [Fact]
     public void Configure_RefusesAnUnattachedHost()
     {
-        Assert.Throws<InvalidOperationException>(() => RdpConnector.Configure(new RdpClientHost(), new ConnectionProfile()));
+        Assert.Throws<InvalidOperationException>(() => RdpConnector.Configure(Unattached(), new ConnectionProfile()));
     }
 
     [Fact]
