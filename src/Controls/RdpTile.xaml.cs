@@ -99,8 +99,9 @@ namespace TavoliAsztalPro.Controls
         {
             // The host is created only once. The WindowsFormsHost is what marks the host as
             // existing, so DestroyHostAndRdp must clear it for the next Connect to rebuild the
-            // host.
-            if (_hostContainer != null) return;
+            // host. An existing host may have lost its control (OnUnloaded disposes it), so the
+            // control is recreated in it.
+            if (_hostContainer != null) { EnsureRdpControl(); return; }
 
             _hostContainer = new WindowsFormsHost { Background = Brushes.Black };
             RdpArea.Children.Add(_hostContainer);
