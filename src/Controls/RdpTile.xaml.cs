@@ -282,9 +282,6 @@ namespace TavoliAsztalPro.Controls
 
             DiagLog.Tile(idx, $"Pre-connect snapshot: _rdp size={_rdp.Width}x{_rdp.Height} visible={_rdp.Visible} created={_rdp.Created} hostPanel={_hostPanel?.Width}x{_hostPanel?.Height} container={_hostContainer?.ActualWidth}x{_hostContainer?.ActualHeight}");
             SetStatus("// CONNECTING → " + CurrentProfile.Server, AmberBrush());
-            // The flag is set here, before the deferred call runs. That way a quick fall back to
-            // state 0 is still seen as a failure even if polling never saw state 2.
-            _wasConnecting = true;
 
             // Defer .Connect() until the dispatcher is idle.
             _ = Dispatcher.BeginInvoke(new Action(() =>
@@ -293,6 +290,11 @@ namespace TavoliAsztalPro.Controls
                 {
                     if (_rdp == null) { DiagLog.Tile(TileIndex, "Deferred connect ABORT: _rdp == null"); return; }
                     DiagLog.Tile(TileIndex, $"Deferred connect: _rdp size={_rdp.Width}x{_rdp.Height} visible={_rdp.Visible}");
+                    // The flag is set here, right before the client's Connect, and not in Connect():
+                    // a poll tick that runs before this deferred call must not take state 0 for a
+                    // failure. A quick fall back to state 0 after the call is still seen as a
+                    // failure even if polling never saw state 2.
+                    _wasConnecting = true;
                     RdpConnector.Connect(_rdp, CurrentProfile);
                 }
                 catch (Exception ex)
