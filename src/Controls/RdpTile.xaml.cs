@@ -181,9 +181,9 @@ namespace TavoliAsztalPro.Controls
             }
             catch (Exception ex)
             {
-                // On failure _rdp stays null, so Connect aborts and the poll timer does nothing
-                // for this tile.
-                _rdp = null;
+                // On failure the half-created control is taken out of the panel and disposed, and
+                // _rdp is null, so Connect aborts and the poll timer does nothing for this tile.
+                DisposeRdp();
                 DiagLog.Tile(TileIndex, "EnsureRdpControl FAIL: " + ex.Message);
                 SetStatus("// FATAL: " + ex.Message, RedBrush());
             }
