@@ -31,17 +31,17 @@ public interface IMsTscAxEvents
     [DispId(17)] void OnAutoReconnecting(int discReason, int attemptCount, out int continueReconnect);
     [DispId(18)] void OnAuthenticationWarningDisplayed();
     [DispId(19)] void OnAuthenticationWarningDismissed();
-    [DispId(20)] void OnRemoteProgramResult(string n, int r, int e);
-    [DispId(21)] void OnRemoteProgramDisplayed(bool d, uint n);
+    [DispId(20)] void OnRemoteProgramResult(string remoteProgram, int result, int isExecutable);
+    [DispId(21)] void OnRemoteProgramDisplayed(bool displayed, uint displayInformation);
     [DispId(22)] void OnLogonError(int lError);
     [DispId(23)] void OnFocusReleased(int iDirection);
     [DispId(24)] void OnUserNameAcquired(string bstrUserName);
     [DispId(26)] void OnMouseInputModeChanged(bool fMouseModeRelative);
     [DispId(28)] void OnServiceMessageReceived(string serviceMessage);
-    [DispId(29)] void OnRemoteWindowDisplayed(bool d, IntPtr h, uint e);
+    [DispId(29)] void OnRemoteWindowDisplayed(bool displayed, IntPtr windowHandle, uint windowAttribute);
     [DispId(30)] void OnConnectionBarPullDown();
-    [DispId(32)] void OnNetworkStatusChanged(uint q, int b, int r);
+    [DispId(32)] void OnNetworkStatusChanged(uint qualityLevel, int bandwidth, int roundTripTime);
     [DispId(33)] void OnAutoReconnected();
-    [DispId(34)] void OnAutoReconnecting2(int d, bool n, int a, int m);
+    [DispId(34)] void OnAutoReconnecting2(int discReason, bool networkAvailable, int attemptCount, int maxAttemptCount);
     [DispId(35)] void OnDevicesButtonPressed();
 }

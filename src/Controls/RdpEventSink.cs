@@ -131,15 +131,15 @@ public class RdpEventSink : IMsTscAxEvents
         Log("OnAuthenticationWarningDismissed");
     }
 
-    public void OnRemoteProgramResult(string n, int r, int e)
+    public void OnRemoteProgramResult(string remoteProgram, int result, int isExecutable)
     {
     }
 
-    public void OnRemoteProgramDisplayed(bool d, uint n)
+    public void OnRemoteProgramDisplayed(bool displayed, uint displayInformation)
     {
     }
 
-    public void OnRemoteWindowDisplayed(bool d, IntPtr h, uint e)
+    public void OnRemoteWindowDisplayed(bool displayed, IntPtr windowHandle, uint windowAttribute)
     {
     }
 
@@ -171,7 +171,7 @@ public class RdpEventSink : IMsTscAxEvents
     {
     }
 
-    public void OnNetworkStatusChanged(uint q, int b, int r)
+    public void OnNetworkStatusChanged(uint qualityLevel, int bandwidth, int roundTripTime)
     {
     }
 
@@ -184,9 +184,9 @@ public class RdpEventSink : IMsTscAxEvents
         Log("OnAutoReconnected");
     }
 
-    public void OnAutoReconnecting2(int d, bool n, int a, int m)
+    public void OnAutoReconnecting2(int discReason, bool networkAvailable, int attemptCount, int maxAttemptCount)
     {
-        Log($"OnAutoReconnecting2 disc={d} attempt={a}/{m}");
+        Log($"OnAutoReconnecting2 disc={discReason} attempt={attemptCount}/{maxAttemptCount}");
     }
 }
 
