@@ -163,7 +163,7 @@ namespace TavoliAsztalPro.Controls
                 _hostPanel.Controls.Add(_rdp);
                 // Reading Handle forces the window handle to be created before CreateControl, so
                 // the ActiveX is attached while it is already parented in the panel.
-                var handle = _rdp.Handle;
+                _ = _rdp.Handle;
                 _rdp.CreateControl();
                 DiagLog.Tile(TileIndex, $"EnsureRdpControl OK clsid={_rdp.UsedClsid} attached={_rdp.IsAttached} size={_rdp.Width}x{_rdp.Height} visible={_rdp.Visible} created={_rdp.Created}");
                 // Cache the reason codes in fields so they are still available when the
@@ -248,8 +248,7 @@ namespace TavoliAsztalPro.Controls
             _wasConnecting = false;
             _timeoutReported = false;
             _connectStartedUtc = DateTime.UtcNow;
-            int idx = TileIndex;
-            DiagLog.Tile(idx, $"=== Connect() request profile='{CurrentProfile.Display}' server={CurrentProfile.Server}:{CurrentProfile.Port} ===");
+            DiagLog.Tile(TileIndex, $"=== Connect() request profile='{CurrentProfile.Display}' server={CurrentProfile.Server}:{CurrentProfile.Port} ===");
 
             EnsureHostAndRdp();
 
@@ -276,11 +275,11 @@ namespace TavoliAsztalPro.Controls
             // the same client is refused.
             if (_rdp.SafeConnectionState != 0)
             {
-                DiagLog.Tile(idx, $"Connect ABORT: SafeConnectionState={_rdp.SafeConnectionState} (already busy)");
+                DiagLog.Tile(TileIndex, $"Connect ABORT: SafeConnectionState={_rdp.SafeConnectionState} (already busy)");
                 return;
             }
 
-            DiagLog.Tile(idx, $"Pre-connect snapshot: _rdp size={_rdp.Width}x{_rdp.Height} visible={_rdp.Visible} created={_rdp.Created} hostPanel={_hostPanel?.Width}x{_hostPanel?.Height} container={_hostContainer?.ActualWidth}x{_hostContainer?.ActualHeight}");
+            DiagLog.Tile(TileIndex, $"Pre-connect snapshot: _rdp size={_rdp.Width}x{_rdp.Height} visible={_rdp.Visible} created={_rdp.Created} hostPanel={_hostPanel?.Width}x{_hostPanel?.Height} container={_hostContainer?.ActualWidth}x{_hostContainer?.ActualHeight}");
             SetStatus("// CONNECTING → " + CurrentProfile.Server, AmberBrush());
 
             // Defer .Connect() until the dispatcher is idle.
